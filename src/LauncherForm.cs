@@ -286,7 +286,7 @@ namespace Deckwreck
         {
             // The trailing separator keeps a sibling folder whose name merely begins with builds
             // from matching.
-            string wanted = Path.Combine(root, "builds") + "\\";
+            string wanted = Path.Combine(root, "builds") + Path.DirectorySeparatorChar;
             string name = Path.GetFileNameWithoutExtension(inst.ExePath);
             foreach (var p in System.Diagnostics.Process.GetProcessesByName(name))
             {

@@ -108,9 +108,9 @@ namespace Deckwreck
 				var info = new InstallInfo();
 				info.Version  = v;
 				info.BuildDir = Path.Combine(builds, v);
-				// Manifest exe paths use forward slashes and are turned into Windows separators
-				// here.
-				info.ExePath  = Path.Combine(info.BuildDir, m.Exe.Replace('/', '\\'));
+				// Manifest exe paths use forward slashes and are turned into the system's
+				// separators here.
+				info.ExePath  = Path.Combine(info.BuildDir, m.Exe.Replace('/', Path.DirectorySeparatorChar));
 				return File.Exists(info.ExePath) ? info : null;
 			}
 			catch { return null; }
@@ -286,10 +286,10 @@ namespace Deckwreck
 		string Target(string dir, FileEntry f)
 		{
 			// Example: dir C:\g\builds\5 and path "../6/a.dll" resolve to C:\g\builds\6\a.dll,
-			// which fails the check; the trailing backslash also stops C:\g\builds\50 from
+			// which fails the check; the trailing separator also stops C:\g\builds\50 from
 			// matching.
-			string p = Path.GetFullPath(Path.Combine(dir, f.Path.Replace('/', '\\')));
-			if (!p.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase))
+			string p = Path.GetFullPath(Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
+			if (!p.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 				throw new UpdateException(4, "unsafe manifest path " + f.Path);
 			return p;
 		}
@@ -444,7 +444,7 @@ namespace Deckwreck
 				Manifest m = Manifest.TryLoad(Path.Combine(BuildsDir, v + ".json"));
 				// A build whose manifest is missing can't be checked for a running exe and is
 				// deleted.
-				if (m != null && Files.InUse(Path.Combine(dir, m.Exe.Replace('/', '\\'))))
+				if (m != null && Files.InUse(Path.Combine(dir, m.Exe.Replace('/', Path.DirectorySeparatorChar))))
 				{ log.Write("keeping build " + v + ": its game is running"); continue; }
 				// A failed delete is only logged; that build is tried again on the next run.
 				try { Files.TryDelete(Path.Combine(BuildsDir, v + ".json")); Directory.Delete(dir, true); log.Write("removed old build " + v); }
