@@ -44,9 +44,9 @@ namespace Deckwreck
                 else if (a == "--server")
                 {
                     Uri u;
-                    ok = v != null && Uri.TryCreate(v.EndsWith("/") ? v : v + "/", UriKind.Absolute, out u)
+                    ok = Uri.TryCreate(v == null || v.EndsWith("/") ? v : v + "/", UriKind.Absolute, out u)
                         && (u.Scheme == "http" || u.Scheme == "https");
-                    if (ok) o.ServerUri = new Uri(v.EndsWith("/") ? v : v + "/");
+                    if (ok) o.ServerUri = u;
                     i++;
                 }
                 else if (a == "--game-port" || a == "--listen-port")
