@@ -412,6 +412,7 @@ namespace Deckwreck
 			var threads = new Thread[Math.Min(4, missing.Count)];
 			for (int i = 0; i < threads.Length; i++) { threads[i] = new Thread(new ThreadStart(worker)); threads[i].IsBackground = true; threads[i].Start(); }
 			foreach (var t in threads) t.Join();
+			stop.Dispose();	// all workers are done with it; drops its registration on ct
 
 			if (failure != null)
 			{
