@@ -45,14 +45,14 @@ namespace Deckwreck
                     while ((n = body.Read(buf, 0, buf.Length)) > 0)
                     {
                         got += n;
-                        if (got > f.Size) throw new UpdateException(5, f.Path + ": more bytes than the file list says");
+                        if (got > f.Size) throw new UpdateException(ExitCode.Verify, f.Path + ": more bytes than the file list says");
                         sha.TransformBlock(buf, 0, n, null, 0);
                         Local(() => { file.Write(buf, 0, n); return 0; });
                         progress(n);
                     }
                     sha.TransformFinalBlock(buf, 0, 0);
                     if (got != f.Size || Files.Hex(sha.Hash) != f.Sha)
-                        throw new UpdateException(5, f.Path + ": the download does not match the file list");
+                        throw new UpdateException(ExitCode.Verify, f.Path + ": the download does not match the file list");
                 }
                 Local(() => { if (File.Exists(path)) File.Delete(path); File.Move(part, path); return 0; });
             }
@@ -69,7 +69,7 @@ namespace Deckwreck
             if (!r.IsSuccessStatusCode)
             {
                 r.Dispose();
-                throw new UpdateException(3, "HTTP " + (int)r.StatusCode + " for " + url.AbsolutePath);
+                throw new UpdateException(ExitCode.Network, "HTTP " + (int)r.StatusCode + " for " + url.AbsolutePath);
             }
             return r;
         }
@@ -78,13 +78,13 @@ namespace Deckwreck
         static T Local<T>(Func<T> step)
         {
             try { return step(); }
-            catch (Exception e) { throw new UpdateException(6, "can't write the game files: " + e.Message); }
+            catch (Exception e) { throw new UpdateException(ExitCode.Files, "can't write the game files: " + e.Message); }
         }
 
         static UpdateException Failure(Exception e, Uri url, CancellationToken ct)
         {
-            if (ct.IsCancellationRequested) return new UpdateException(8, "cancelled");
-            return e as UpdateException ?? new UpdateException(3, "can't reach the server (" + url.AbsolutePath + "): " + e.Message);
+            if (ct.IsCancellationRequested) return new UpdateException(ExitCode.Cancelled, "cancelled");
+            return e as UpdateException ?? new UpdateException(ExitCode.Network, "can't reach the server (" + url.AbsolutePath + "): " + e.Message);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Deckwreck
         public static Dictionary<string, object> Object(string text, string what)
         {
             var d = TryObject(text);
-            if (d == null) throw new UpdateException(4, what + " is not a JSON object");
+            if (d == null) throw new UpdateException(ExitCode.BadData, what + " is not a JSON object");
             return d;
         }
 
@@ -29,7 +29,7 @@ namespace Deckwreck
         {
             object v;
             var s = d.TryGetValue(key, out v) ? v as string : null;
-            if (s == null) throw new UpdateException(4, "\"" + key + "\" is missing or not a string");
+            if (s == null) throw new UpdateException(ExitCode.BadData, "\"" + key + "\" is missing or not a string");
             return s;
         }
 
@@ -47,7 +47,7 @@ namespace Deckwreck
             // The serializer gives an int, or a long for larger whole numbers.
             if (v is int) return (int)v;
             if (v is long) return (long)v;
-            throw new UpdateException(4, "\"" + key + "\" is missing or not a whole number");
+            throw new UpdateException(ExitCode.BadData, "\"" + key + "\" is missing or not a whole number");
         }
     }
 }

@@ -49,18 +49,18 @@ namespace Deckwreck
         {
             var d = Json.Object(text, "manifest");
             var m = new Manifest { Text = text, Version = Json.Str(d, "version"), Exe = Json.Str(d, "exe") };
-            if (!ValidVersion(m.Version)) throw new UpdateException(4, "bad version in the manifest");
-            if (m.Exe.Length == 0) throw new UpdateException(4, "the manifest names no exe");
+            if (!ValidVersion(m.Version)) throw new UpdateException(ExitCode.BadData, "bad version in the manifest");
+            if (m.Exe.Length == 0) throw new UpdateException(ExitCode.BadData, "the manifest names no exe");
             object files;
             var list = d.TryGetValue("files", out files) ? files as object[] : null;
-            if (list == null) throw new UpdateException(4, "the manifest has no file list");
+            if (list == null) throw new UpdateException(ExitCode.BadData, "the manifest has no file list");
             foreach (object o in list)
             {
                 var f = o as Dictionary<string, object>;
-                if (f == null) throw new UpdateException(4, "bad file entry in the manifest");
+                if (f == null) throw new UpdateException(ExitCode.BadData, "bad file entry in the manifest");
                 var e = new FileEntry { Path = Json.Str(f, "path"), Sha = Json.Str(f, "sha256"), Size = Json.Long(f, "size") };
                 if (e.Path.Length == 0 || !ShaRx.IsMatch(e.Sha) || e.Size < 0)
-                    throw new UpdateException(4, "bad file entry in the manifest: " + e.Path);
+                    throw new UpdateException(ExitCode.BadData, "bad file entry in the manifest: " + e.Path);
                 m.Files.Add(e);
             }
             return m;

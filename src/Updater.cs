@@ -127,7 +127,7 @@ namespace Deckwreck
 			// only if both scheme and host:port match.
 			if (!Uri.TryCreate(server, url, out u) ||
 				u.Scheme != server.Scheme || u.Authority != server.Authority)
-				throw new UpdateException(4, "URL from server points elsewhere: " + url);
+				throw new UpdateException(ExitCode.BadData, "URL from server points elsewhere: " + url);
 			return u;
 		}
 
@@ -163,7 +163,7 @@ namespace Deckwreck
 			var    cur = Json.Object(Http.GetString(new Uri(server, "api/current"), ct), "current.json");
 			string version = Json.Str(cur, "version");
 			if (!Manifest.ValidVersion(version))
-				throw new UpdateException(4, "bad version in current.json");
+				throw new UpdateException(ExitCode.BadData, "bad version in current.json");
 			Label = Json.OptStr(cur, "label");
 
 			object le;
@@ -189,12 +189,12 @@ namespace Deckwreck
 				// fetching.
 				manifest = Manifest.Parse(Http.GetString(SameOrigin(Json.Str(cur, "manifest")), ct));
 				if (manifest.Version != version)
-					throw new UpdateException(4,
+					throw new UpdateException(ExitCode.BadData,
 						"manifest version " + manifest.Version + " does not match " + version);
 
 				Install(manifest);
 				try { Files.WriteAtomic(mpath, manifest.Text); }
-				catch (Exception e) { throw new UpdateException(6, "can't save the file list: " + e.Message); }
+				catch (Exception e) { throw new UpdateException(ExitCode.Files, "can't save the file list: " + e.Message); }
 			}
 
 			string[] state = ReadState(root);
@@ -202,7 +202,7 @@ namespace Deckwreck
 			// installed.txt "5" then "4", installing 6 keeps 5, reinstalling 5 keeps 4.
 			string    prev = state[0] != null && state[0] != version ? state[0] : state[1];
 			try { Files.WriteAtomic(Path.Combine(root, "installed.txt"), version + "\r\n" + (prev ?? "") + "\r\n"); }
-			catch (Exception e) { throw new UpdateException(6, "can't save install state: " + e.Message); }
+			catch (Exception e) { throw new UpdateException(ExitCode.Files, "can't save install state: " + e.Message); }
 			// Runs after installed.txt is written, so the builds kept match the ones the file now
 			// names.
 			Cleanup(version, prev);
@@ -210,7 +210,7 @@ namespace Deckwreck
 			// Re-reading confirms the manifest loads and its exe exists before reporting success.
 			var installed = ReadInstalled(root);
 			if (installed == null)
-				throw new UpdateException(6, "the installed build is incomplete");
+				throw new UpdateException(ExitCode.Files, "the installed build is incomplete");
 			log.Write("update done: version=" + version + " downloaded=" + Downloaded
 
 				+ " reused=" + Reused + " present=" + Present);
@@ -246,7 +246,7 @@ namespace Deckwreck
 				var  e = new FileEntry();	// reuse the file entry so the download is verified
 				e.Path = "Deckwreck.exe"; e.Sha = Json.Str(l, "sha256"); e.Size = Json.Long(l, "size");
 				if (!Manifest.ShaRx.IsMatch(e.Sha) || e.Size <= 0)
-					throw new UpdateException(4, "bad launcher entry");
+					throw new UpdateException(ExitCode.BadData, "bad launcher entry");
 
 				string cur = Program.ExePath;
 				// A hash match means the running exe already is the published one.
@@ -276,7 +276,7 @@ namespace Deckwreck
 			{
 				// cancellation is reported as such; any other failure falls
 				// through to the game update with the old launcher
-				if (ct.IsCancellationRequested)	throw new UpdateException(8, "cancelled");
+				if (ct.IsCancellationRequested)	throw new UpdateException(ExitCode.Cancelled, "cancelled");
 				log.Write("launcher self-update failed: " + ue.Message);
 			}
 		}
@@ -290,7 +290,7 @@ namespace Deckwreck
 			// matching.
 			string p = Path.GetFullPath(Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
 			if (!p.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-				throw new UpdateException(4, "unsafe manifest path " + f.Path);
+				throw new UpdateException(ExitCode.BadData, "unsafe manifest path " + f.Path);
 			return p;
 		}
 
@@ -319,7 +319,7 @@ namespace Deckwreck
 				foreach (var p in Directory.GetFiles(target, "*.part", SearchOption.AllDirectories))
 					Files.TryDelete(p);	// half-done files from an interrupted run
 			}
-			catch (Exception e) { throw new UpdateException(6, "can't create " + target + ": " + e.Message); }
+			catch (Exception e) { throw new UpdateException(ExitCode.Files, "can't create " + target + ": " + e.Message); }
 
 			// sha -> places where that content already is in other builds
 			var locations = new Dictionary<string, List<string>>();
@@ -417,11 +417,11 @@ namespace Deckwreck
 			if (failure != null)
 			{
 				var ue = failure as UpdateException;
-				// A failure carrying code 8, the code used with "cancelled", is reported as a
-				// plain download failure (code 1) unless the caller actually cancelled.
-				if (ue != null && ue.Code == 8 && !ct.IsCancellationRequested) ue = null;
+				// A failure carrying ExitCode.Cancelled is reported as a plain download failure
+				// (ExitCode.Unexpected) unless the caller actually cancelled.
+				if (ue != null && ue.Code == ExitCode.Cancelled && !ct.IsCancellationRequested) ue = null;
 				if (ue != null) throw ue;
-				throw new UpdateException(1, failure.Message);
+				throw new UpdateException(ExitCode.Unexpected, failure.Message);
 			}
 			// When the caller cancelled without any recorded failure, workers just stop dequeuing,
 			// so the cancellation surfaces here.

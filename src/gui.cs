@@ -24,7 +24,7 @@ namespace Deckwreck
             if (!owned)
             {
                 log.Write("another launcher is already open");
-                return 0;
+                return ExitCode.Ok;
             }
             try
             {
@@ -40,7 +40,7 @@ namespace Deckwreck
                 Application.Run(new LauncherForm(o, root, log));
             }
             finally { mutex.ReleaseMutex(); }
-            return 0;
+            return ExitCode.Ok;
         }
 
         private static void DeleteOldExe(Log log)

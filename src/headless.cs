@@ -31,7 +31,7 @@ namespace Deckwreck
             {
                 InstallInfo info = up.Run();
                 log.Write("ok: build " + info.Version + " in " + info.BuildDir);
-                return 0;
+                return ExitCode.Ok;
             }
             catch (UpdateException e)
             {
@@ -42,7 +42,7 @@ namespace Deckwreck
             catch (Exception e)
             {
                 log.Write("error: " + e);
-                return 1;
+                return ExitCode.Unexpected;
             }
         }
 
@@ -54,7 +54,7 @@ namespace Deckwreck
             // Blocks forever while the bridge keeps working on background tasks until the process
             // ends.
             Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return ExitCode.Ok;
         }
 
         public static int Guest(Options o, Log log)
@@ -66,10 +66,10 @@ namespace Deckwreck
             {
                 log.Write("error: " + (err == "in use" ? "port " + o.ListenPort + " is already in use" : err));
                 // Exit code 7 means the guest listener could not start.
-                return 7;
+                return ExitCode.PortInUse;
             }
             Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return ExitCode.Ok;
         }
     }
 }
