@@ -2,9 +2,7 @@
  * Runs the windowed launcher, one per user session via a named mutex, and removes a leftover old
  * executable in the background.
  */
-using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;

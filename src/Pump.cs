@@ -7,15 +7,10 @@
  * an await throws.
  */
 using System;
-using System.Linq;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Deckwreck {
     internal static class Pump {
