@@ -271,12 +271,12 @@ namespace Deckwreck
 				log.Write("launcher updated to version " + v + "; restarting");
 				SelfUpdated = true;
 			}
-			catch (Exception ue)
+			catch (Exception ex)
 			{
 				// cancellation is reported as such; any other failure falls
 				// through to the game update with the old launcher
 				if (ct.IsCancellationRequested)	throw new UpdateException(ExitCode.Cancelled, "cancelled");
-				log.Write("launcher self-update failed: " + ue.Message);
+				log.Write("launcher self-update failed: " + ex.Message);
 			}
 		}
 
